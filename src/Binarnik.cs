@@ -268,7 +268,7 @@ internal static class Gui {
     public static readonly Font BoldFont = new Font("Segoe UI", 9.5f, FontStyle.Bold);
 
     [DllImport("kernel32.dll")] private static extern bool FreeConsole();
-    [DllImport("user32.dll")]   private static extern bool SetProcessDPIAware();
+    [DllImport("user32.dll")]   internal static extern bool SetProcessDPIAware();
 
     public static int Run() {
         // Without admin rights the program relaunches itself elevated with "gui" and this instance

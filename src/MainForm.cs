@@ -44,7 +44,7 @@ namespace Binarnik
             page.Controls.Add(status);
 
             var who = new GroupBox { Text = "Кого ограничиваем", Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(8) };
-            var whoCol = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, AutoSize = true };
+            var whoCol = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 1, AutoSize = true };
             users = new CheckedListBox { CheckOnClick = true, Dock = DockStyle.Fill, Height = 90 };
             whoCol.Controls.Add(users);
             adminWarn = new Label { AutoSize = true, ForeColor = Color.Firebrick, Dock = DockStyle.Fill };
@@ -73,7 +73,7 @@ namespace Binarnik
             page.Controls.Add(limits);
 
             var bonus = new GroupBox { Text = "Добавить время на сегодня", Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(8) };
-            var bonusRow = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = false };
+            var bonusRow = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = false };
             bonusRule = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 160 };
             bonusRow.Controls.Add(bonusRule);
             bonusMinutes = new NumericUpDown { Minimum = -600, Maximum = 600, Increment = 15, Value = 30, Width = 70 };

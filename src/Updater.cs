@@ -38,17 +38,19 @@ namespace Binarnik
         {
             // Adds TLS 1.2 and keeps any protocols already enabled.
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+            // BINARNIK_UPDATE_URL, если задана, заменяет адрес по умолчанию.
+            string baseUrl = Environment.GetEnvironmentVariable("BINARNIK_UPDATE_URL") ?? BaseUrl;
             using (WebClient wc = new WebClient())
             {
-                string text = wc.DownloadString(BaseUrl + "version.txt").Trim();
+                string text = wc.DownloadString(baseUrl + "version.txt").Trim();
                 Version version;
                 if (!Version.TryParse(text, out version))
                     throw new Exception("непонятная версия «" + text + "»");
                 // Only strictly newer versions are fetched. A rejected version is skipped until
                 // version.txt changes; the memory lasts until the service restarts.
                 if (version <= Current || text == rejected) return;
-                byte[] exe = wc.DownloadData(BaseUrl + "binarnik.exe");
-                byte[] sig = Convert.FromBase64String(wc.DownloadString(BaseUrl + "binarnik.exe.sig").Trim());
+                byte[] exe = wc.DownloadData(baseUrl + "binarnik.exe");
+                byte[] sig = Convert.FromBase64String(wc.DownloadString(baseUrl + "binarnik.exe.sig").Trim());
                 using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
                 {
                     // Keep the imported public key out of the machine key store.
