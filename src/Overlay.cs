@@ -41,6 +41,8 @@ namespace Binarnik
             ForeColor = Color.White;
             Font = Gui.UiFont;
             Padding = new Padding(6, 4, 6, 4);
+            // Полупрозрачное (layered) окно с WS_EX_TRANSPARENT пропускает клики насквозь.
+            Opacity = 0.85;
             col.BackColor = BackColor;
             Controls.Add(col);
             // Горячая клавиша нужна и пока таймер скрыт, поэтому окно создаётся сразу.

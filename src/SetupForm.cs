@@ -107,7 +107,8 @@ namespace Binarnik
 
                 Gui.Info(this, "Готово. Программа работает и будет запускаться вместе с Windows.\n\nСейчас откроются настройки лимитов.");
 
-                Close();
+                // Закрытие — после finally, когда форма снова доступна: выключенная может не закрыться.
+                BeginInvoke((MethodInvoker)Close);
             }
             catch (Exception ex)
             {

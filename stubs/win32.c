@@ -365,15 +365,7 @@ BOOL PostMessage(void *hwnd, int msg, void *wParam, void *lParam)
 static KeySym keysym_of(unsigned int vk)
 {
     if (vk >= 'A' && vk <= 'Z') return XK_a + (vk - 'A');
-    if (vk >= '0' && vk <= '9') return XK_0 + (vk - '0');
-    switch (vk) {
-    case 0x10: return XK_Shift_L;
-    case 0x11: return XK_Control_L;
-    case 0x12: return XK_Alt_L;
-    case 0x0D: return XK_Return;
-    case 0x1B: return XK_Escape;
-    }
-    return NoSymbol;
+    return vk == 0x11 /* VK_CONTROL */ ? XK_Control_L : NoSymbol;
 }
 
 void keybd_event(unsigned char vk, unsigned char scan, int flags, void *extra)
