@@ -206,6 +206,7 @@ namespace Binarnik
             lastTitle = title;
             bool blocked = false, force = false, tabClosed = false;
             ticking.Clear();
+            HashSet<IntPtr> closed = new HashSet<IntPtr>(); // окна, закрытые в этот тик
             List<Native.Win> windows = active ? Native.VisibleWindows(session) : new List<Native.Win>();
 
             // Игры и сайты: время идёт, пока сессия активна; сверх лимита или вне часов — закрываем
@@ -231,15 +232,16 @@ namespace Binarnik
                         if (active)
                         {
                             if (games != null && games.Count > 0) KillGames(r, games);
-                            if (found != null && found.Count > 0) { CloseWindows(r, found, fg); tabClosed = true; }
+                            if (found != null && found.Count > 0) { CloseWindows(r, found, fg, closed); tabClosed = true; }
                         }
                     }
                 }
                 // Every process object is disposed, killed or not.
                 if (games != null) foreach (Process p in games) p.Dispose();
             }
-            // Only consecutive ticks that closed a tab count toward closing whole windows.
-            if (!tabClosed) tabStrikes = 0;
+            // Only consecutive ticks that closed a tab count toward closing whole windows, once per
+            // tick however many rules matched.
+            if (!tabClosed) tabStrikes = 0; else tabStrikes++;
 
             foreach (Rule r in cfg.Rules)
             {
@@ -393,19 +395,19 @@ namespace Binarnik
 
         // Активное окно сначала закрываем по вкладке; если совпадения идут
         // больше TabStrikesMax тиков подряд — закрываем окна целиком.
-        void CloseWindows(Rule r, List<Native.Win> hits, IntPtr fg)
+        void CloseWindows(Rule r, List<Native.Win> hits, IntPtr fg, HashSet<IntPtr> closed)
         {
             foreach (Native.Win w in hits)
             {
+                // A window that an earlier rule matched this tick is already being closed.
+                if (!closed.Add(w.Handle)) continue;
                 // Only the foreground window gets a tab close. Others, and the foreground one from
                 // the third consecutive tick on, get WM_CLOSE.
                 if (w.Handle == fg && tabStrikes < TabStrikesMax) Native.CloseTab();
                 else Native.PostMessage(w.Handle, 0x10, IntPtr.Zero, IntPtr.Zero); // WM_CLOSE
             }
-            // Counts calls, one per tick, not windows.
-            tabStrikes++;
             Log("закрыт " + r.Name + " (" + hits.Count + (hits.Count == 1 ? " окно" : " окон") +
-                (tabStrikes > TabStrikesMax ? ", целиком)" : ")"));
+                (tabStrikes >= TabStrikesMax ? ", целиком)" : ")"));
         }
 
         void KillGames(Rule r, List<Process> games)
