@@ -256,7 +256,7 @@ namespace Binarnik
                         force = true;
                         // The first over-limit tick sets logoff 60 s ahead. With 5-second ticks it
                         // happens on the first tick at or after that moment.
-                        if (logoffAt == DateTime.MaxValue) logoffAt = DateTime.UtcNow.AddSeconds(60);
+                        if (logoffAt == DateTime.MaxValue) logoffAt = DateTime.UtcNow.AddSeconds(LogoffGraceSeconds);
                         if (DateTime.UtcNow >= logoffAt)
                         {
                             Log("выход из учётки — " + r.Name);
@@ -404,7 +404,7 @@ namespace Binarnik
                 // Only the foreground window gets a tab close. Others, and the foreground one from
                 // the third consecutive tick on, get WM_CLOSE.
                 if (w.Handle == fg && tabStrikes < TabStrikesMax) Native.CloseTab();
-                else Native.PostMessage(w.Handle, 0x10, IntPtr.Zero, IntPtr.Zero); // WM_CLOSE
+                else Native.PostMessage(w.Handle, Native.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
             }
             Log("закрыт " + r.Name + " (" + hits.Count + (hits.Count == 1 ? " окно" : " окон") +
                 (tabStrikes >= TabStrikesMax ? ", целиком)" : ")"));

@@ -6,7 +6,7 @@ namespace Binarnik
     // Установка Binarnik: выбор учёток и, при первом запуске, придумывание пароля.
     class SetupForm : Form
     {
-        readonly CheckedListBox users = new CheckedListBox { CheckOnClick = true, Width = 420, Height = 130 };
+        readonly CheckedListBox users = new CheckedListBox { CheckOnClick = true, Width = W, Height = 130 };
         readonly NewPasswordFields password;
 
         const int W = 420;
