@@ -485,21 +485,21 @@ internal static class Setup {
         // The service is looked up by enumeration because a ServiceController for a missing
         // service throws when Status is read.
         foreach (ServiceController s in ServiceController.GetServices()) {
-            if (s.ServiceName.Equals("Binarnik", StringComparison.OrdinalIgnoreCase)) return true;
+            if (s.ServiceName.Equals(Paths.ServiceName, StringComparison.OrdinalIgnoreCase)) return true;
         }
         return false;
     }
 
     public static string ServiceStatus() {
         if (!IsInstalled()) return "не установлена";
-        using (ServiceController s = new ServiceController("Binarnik"))
+        using (ServiceController s = new ServiceController(Paths.ServiceName))
             return s.Status == ServiceControllerStatus.Running ? "работает" : "остановлена";
     }
 
     // Запускает службу, если она установлена и не работает.
     public static void EnsureRunning() {
         if (!IsInstalled()) return;
-        using (ServiceController s = new ServiceController("Binarnik")) {
+        using (ServiceController s = new ServiceController(Paths.ServiceName)) {
             if (s.Status == ServiceControllerStatus.Running) return;
             s.Start();
             // Throws if the service is not Running within 30 s.
@@ -510,7 +510,7 @@ internal static class Setup {
     // Все копии программы, текущую выключать нельзя — она и есть установщик.
     private static void StopEverything() {
         if (IsInstalled()) {
-            using (ServiceController s = new ServiceController("Binarnik")) {
+            using (ServiceController s = new ServiceController(Paths.ServiceName)) {
                 if (s.Status != ServiceControllerStatus.Stopped) {
                     s.Stop();
                     s.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));

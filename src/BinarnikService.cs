@@ -22,7 +22,7 @@ namespace Binarnik
 
         public BinarnikService()
         {
-            ServiceName = "Binarnik";
+            ServiceName = Paths.ServiceName;
             CanStop = true;
             CanShutdown = true;
         }
