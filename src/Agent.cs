@@ -83,15 +83,15 @@ namespace Binarnik
             // уже открыто — выводим вперёд
             if (extendDialog != null && !extendDialog.IsDisposed) { extendDialog.Activate(); return; }
 
-            DateTime now0 = cfg.Now();
-            string day = now0.ToString("yyyy-MM-dd");
+            DateTime now = cfg.Now();
+            string day = now.ToString("yyyy-MM-dd");
             var rules = new List<Rule>();
             // pre is the index of the first rule already used up, so the dialog opens on it. It
             // falls back to 0 when none is.
             int pre = -1;
             foreach (Rule r in cfg.Rules)
             {
-                int limit = r.Limit(now0);
+                int limit = r.Limit(now);
                 // Rules with no limit (negative) are not offered in the dialog.
                 if (limit < 0) continue;
                 // Spent time is in seconds and the limit in minutes. Limit 60 with bonus 30 gives

@@ -189,17 +189,17 @@ namespace Binarnik
 
                 // Targets from the config that are not local accounts are still listed and
                 // checked, so saving does not drop them.
-                var localBad = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var localNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 foreach (UserItem u in Gui.LocalUsers())
                 {
-                    localBad.Add(u.Name);
+                    localNames.Add(u.Name);
 
                     users.Items.Add(u, cfg.IsTarget(u.Name));
                 }
 
                 foreach (string t in cfg.Users)
-                    if (!localBad.Contains(t))
+                    if (!localNames.Contains(t))
                         users.Items.Add(new UserItem { Name = t }, true);
 
                 overlayBox.Checked = cfg.Overlay;
